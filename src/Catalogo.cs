@@ -3,6 +3,15 @@ using System.Collections.Generic;
 namespace Cartografo;
 
 /// <summary>
+/// How a catalogued type is found: by aiming at it, or by looking at it long enough.
+/// </summary>
+internal enum Gatilho
+{
+    Mira,
+    Visao,
+}
+
+/// <summary>
 /// One kind of catalogued spot, with its label, icon item, trigger and radius.
 /// </summary>
 internal sealed class Tipo

@@ -54,6 +54,89 @@ static class Detector
         Confortos.Clear();
     }
 
+    /// <summary>
+    /// O passo do cliente: mira, spawners, locais e bases a cada Passo; o tempo de quem sumiu da
+    /// vista é esquecido.
+    /// </summary>
+    internal static void Atualizar()
+    {
+        Player jogador = Player.m_localPlayer;
+        Camera camera = Camera.main;
+        if (jogador == null || camera == null || MenuAberto() || !Rede.Pronto || Time.time < proximo)
+        {
+            return;
+        }
+        proximo = Time.time + Passo;
+        Mira(jogador);
+        if (Time.time >= proximaLista)
+        {
+            proximaLista = Time.time + 2f;
+            ListarObjetos();
+        }
+        Vector3 aqui = jogador.transform.position;
+        VistosAgora.Clear();
+        foreach ((ZNetView view, Tipo tipo) in Spawns)
+        {
+            if (view != null)
+            {
+                Vector3 onde = view.transform.position;
+                Avaliar(view.GetInstanceID(), tipo, onde, view.transform,
+                    Utils.DistanceXZ(onde, aqui) <= Plugin.DistanciaDeSpawn.Value, camera);
+            }
+        }
+        foreach (Location local in Location.s_allLocations)
+        {
+            if (local != null && Catalogo.PorLocal.TryGetValue(Utils.GetPrefabName(local.gameObject), out Tipo tipo))
+            {
+                Vector3 onde = local.transform.position;
+                Avaliar(local.GetInstanceID(), tipo, onde, local.transform,
+                    Utils.DistanceXZ(onde, aqui) <= local.m_exteriorRadius, camera);
+            }
+        }
+        Bases(aqui, camera);
+        // "Without interruption": time gathered for what was not seen in this pass is dropped.
+        Esquecer.Clear();
+        foreach (int chave in Olhando.Keys)
+        {
+            if (!VistosAgora.Contains(chave))
+            {
+                Esquecer.Add(chave);
+            }
+        }
+        Esquecer.ForEach(chave => Olhando.Remove(chave));
+        if (Time.time >= proximaConferencia)
+        {
+            proximaConferencia = Time.time + 1f;
+            ConferirBases(aqui);
+        }
+        if (Time.time >= proximaLimpeza)
+        {
+            proximaLimpeza = Time.time + 30f;
+            Limpar();
+        }
+    }
+
+    /// <summary>Tira dos caches as formas de objetos destruídos e os confortos de camas fora da lista.</summary>
+    private static void Limpar()
+    {
+        foreach (int chave in new List<int>(Formas.Keys))
+        {
+            if (Formas[chave].raiz == null)
+            {
+                Formas.Remove(chave);
+            }
+        }
+        HashSet<int> camas = new();
+        CamasCarregadas.ForEach(cama => camas.Add(cama != null ? cama.GetInstanceID() : 0));
+        foreach (int chave in new List<int>(Confortos.Keys))
+        {
+            if (!camas.Contains(chave))
+            {
+                Confortos.Remove(chave);
+            }
+        }
+    }
+
     private static bool MenuAberto()
     {
         return InventoryGui.IsVisible()
@@ -75,10 +158,10 @@ static class Detector
         {
             return;
         }
-        // Only catalogued prefabs whose trigger is sight count. Beds and other objects are ignored
+        // Only catalogued prefabs whose trigger is aim count. Beds and other objects are ignored
         // here.
         if (!Catalogo.PorObjeto.TryGetValue(view.GetZDO().GetPrefab(), out Tipo tipo)
-            || tipo.Gatilho != Gatilho.Visao)
+            || tipo.Gatilho != Gatilho.Mira)
         {
             return;
         }

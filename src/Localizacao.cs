@@ -211,4 +211,28 @@ namespace Cartografo
             }
         }
     }
+
+    /// <summary>Os textos em inglês dos rótulos ($vc_...) do catálogo.</summary>
+    internal static class Traducoes
+    {
+        internal static void Registrar()
+        {
+            // The game's own tokens in labels and messages ($enemy_..., $msg_pin_added) come from the
+            // game's localization.
+            LocalizationManager.Instance.GetLocalization().AddTranslation("English", new Dictionary<string, string>
+            {
+                {"vc_copper", "Copper"}, {"vc_tin", "Tin"}, {"vc_silver", "Silver"}, {"vc_obsidian", "Obsidian"},
+                {"vc_iron", "Iron"}, {"vc_marble", "Black marble"}, {"vc_scrap", "Copper scrap"}, {"vc_tissue", "Soft tissue"},
+                {"vc_flametal", "Flametal"}, {"vc_gammeltroll", "Gammeltroll"}, {"vc_crypt", "Crypt"}, {"vc_cave", "Cave"},
+                {"vc_mine", "Infested mine"}, {"vc_citadel", "Citadel"}, {"vc_hole", "Morgen hole"}, {"vc_morkhalla", "Morkhalla"},
+                {"vc_tunnels", "Tunnels"}, {"vc_structure", "Structure"}, {"vc_village", "Village"}, {"vc_camp", "Camp"},
+                {"vc_stones", "Standing stones"}, {"vc_well", "Well"}, {"vc_dig", "Excavation"}, {"vc_fortress", "Fortress"},
+                {"vc_wreck", "Shipwreck"}, {"vc_rune", "Runestone"}, {"vc_mystery", "Place of mystery"}, {"vc_eggs", "Dragon eggs"},
+                {"vc_nest", "Vulture nest"}, {"vc_sulfur", "Sulfur"}, {"vc_guck", "Guck"}, {"vc_tar", "Tar pit"}, {"vc_boss", "Boss:"},
+                {"vc_spawn_greydwarf", "Greydwarf nest"}, {"vc_spawn_skeleton", "Bone pile"}, {"vc_spawn_draugr", "Draugr pile"},
+                {"vc_spawn_surtling", "Surtling fire hole"}, {"vc_spawn_charred", "Charred spawner"}, {"vc_spawn_elaking", "Elaking hole"},
+                {"vc_spawn_pulp", "Pulp spawner"}, {"vc_spawn_krigen", "Krigen spawner"}, {"vc_base", "Base"},
+            });
+        }
+    }
 }
