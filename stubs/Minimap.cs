@@ -189,6 +189,8 @@ public class Minimap : MonoBehaviour
         }
     }
 
+    static string Icone(Image i) => i.sprite == null ? "none" : $"{i.sprite.name} {i.sprite.texture.width}x{i.sprite.texture.height}";
+
     /// <summary>O que o mapa mostra, para o comando map: parte explorada, pinos e jogadores.</summary>
     internal IEnumerable<string> Descrever()
     {
@@ -198,10 +200,10 @@ public class Minimap : MonoBehaviour
         foreach (var p in m_pins.Where(p => p.m_type != PinType.Player && p.m_uiElement != null))
         {
             var nome = p.m_NamePinData.PinNameGameObject.activeSelf ? p.m_NamePinData.PinNameText.text : "(name hidden)";
-            yield return $"  pin {nome} at {p.m_pos}, icon {p.m_iconElement.sprite?.name}, size {p.m_uiElement.rect.width:0}";
+            yield return $"  pin {nome} at {p.m_pos}, icon {Icone(p.m_iconElement)}, size {p.m_uiElement.rect.width:0}";
         }
         foreach (var p in m_playerPins.Where(p => p.m_uiElement != null))
-            yield return $"  player {p.m_NamePinData.PinNameText.text} at {p.m_pos}, name color {(Color32)p.m_NamePinData.PinNameText.color}, icon {p.m_iconElement.sprite?.name}";
+            yield return $"  player {p.m_NamePinData.PinNameText.text} at {p.m_pos}, name color {(Color32)p.m_NamePinData.PinNameText.color}, icon {Icone(p.m_iconElement)}";
         yield return $"  own arrow color {(Color32)m_smallMarker.GetComponent<Image>().color}; public position {(m_publicPosition.isOn ? "on" : "off")}" +
             (m_publicPosition.interactable ? "" : " (locked)");
     }

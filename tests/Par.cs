@@ -81,6 +81,21 @@ public sealed class Par : System.IDisposable
         return Esperar(resposta, segundos, desde);
     }
 
+    /// <summary>Repete o comando a cada segundo até uma resposta conter o texto.</summary>
+    public string Repetir(string comando, string texto, int segundos = 20)
+    {
+        for (var t = 0; t < segundos; t++)
+        {
+            var desde = Linhas().Length;
+            Enviar(comando);
+            Thread.Sleep(1000);
+            var achada = Linhas().Skip(desde).FirstOrDefault(l => l.Contains(texto));
+            if (achada != null) return achada;
+        }
+        Assert.Fail($"'{texto}' não apareceu após '{comando}'. Saída:\n" + string.Join("\n", Linhas()));
+        return null;
+    }
+
     public string[] Sair()
     {
         if (!processo.HasExited)
