@@ -43,6 +43,25 @@ public sealed class Par : System.IDisposable
         processo.BeginOutputReadLine();
     }
 
+    public string Cfg => Path.Combine(Raiz, "BepInEx", "config", "evlalin.cartographer.cfg");
+    public string PastaDoMod => Path.Combine(Raiz, "BepInEx", "config", "ValheimCartographer");
+
+    /// <summary>Troca textos no arquivo de ajustes.</summary>
+    public static void Ajustar(string cfg, params string[] dePara)
+    {
+        var texto = File.ReadAllText(cfg);
+        for (var i = 0; i < dePara.Length; i += 2) texto = texto.Replace(dePara[i], dePara[i + 1]);
+        File.WriteAllText(cfg, texto);
+    }
+
+    /// <summary>Um servidor com o próprio jogador, pronto para jogar.</summary>
+    public static Par Jogo(string raiz = null)
+    {
+        var par = Servidor(raiz ?? NovaRaiz(), PortaLivre());
+        par.Esperar("Servidor mandou");
+        return par;
+    }
+
     public static Par Servidor(string raiz, int porta, string nome = "Ana", params string[] mais) =>
         new(raiz, new[] { "--world", "Mundo", "--port", porta.ToString(), "--name", nome }.Concat(mais).ToArray());
 
@@ -79,6 +98,16 @@ public sealed class Par : System.IDisposable
         var desde = Linhas().Length;
         Enviar(comando);
         return Esperar(resposta, segundos, desde);
+    }
+
+    /// <summary>Abre ou fecha o mapa grande e devolve o que ele mostrou, até a linha da seta.</summary>
+    public string[] Mapa()
+    {
+        var desde = Linhas().Length;
+        Enviar("map");
+        Esperar("own arrow", 20, desde);
+        var linhas = Linhas().Skip(desde).ToList();
+        return linhas.Take(linhas.FindIndex(l => l.Contains("own arrow")) + 1).ToArray();
     }
 
     /// <summary>Repete o comando a cada segundo até uma resposta conter o texto.</summary>

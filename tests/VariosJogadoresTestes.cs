@@ -8,7 +8,7 @@ namespace Testes;
 /// <summary>Servidor dedicado e clientes, cada um no seu processo (jobs 2, 3, 4, 6, 12, 16).</summary>
 public class VariosJogadoresTestes
 {
-    static int Explorados(string linhaDoMapa) => int.Parse(Regex.Match(linhaDoMapa, @"\((\d+) of").Groups[1].Value);
+    static int Explorados(string[] mapa) => int.Parse(Regex.Match(mapa.First(l => l.StartsWith("Map (")), @"\((\d+) of").Groups[1].Value);
 
     [Fact]
     public void MapaExploradoChegaATodosTambemAQuemEntraDepois()
@@ -18,17 +18,38 @@ public class VariosJogadoresTestes
         servidor.Esperar("listening");
         using var a = Par.Cliente(porta, "Ana");
         a.Esperar("Servidor mandou");
-        var sozinho = Explorados(a.Pedir("map", "explored"));
-        a.Enviar("map", "goto 2000 2000", "wait 12");
+        var sozinho = Explorados(a.Mapa());
+        a.Mapa();
+        a.Enviar("goto 2000 2000", "wait 12");
         using var b = Par.Cliente(porta, "Bruno");
         b.Esperar("Servidor mandou");
         b.Enviar("goto -2000 -2000", "wait 12");
         // B recebeu o que A explorou antes de ele entrar: mais que o seu próprio círculo.
-        Assert.True(Explorados(b.Pedir("map", "explored")) >= 2 * sozinho);
+        Assert.True(Explorados(b.Mapa()) >= 2 * sozinho);
         // E o que B explorou chegou a A pelo servidor: três círculos.
-        Assert.True(Explorados(a.Pedir("map", "explored", 30)) >= 3 * sozinho);
+        Assert.True(Explorados(a.Mapa()) >= 3 * sozinho);
         // O dedicado só roda a parte do servidor: não tem jogador nem pontos recebidos.
         Assert.Contains("Connected: False", servidor.Pedir("vc_info", "Connected"));
+    }
+
+    [Fact]
+    public void ComOMapaCompartilhadoDesligadoNoServidorNadaEhCompartilhado()
+    {
+        var porta = Par.PortaLivre();
+        var raiz = Par.NovaRaiz();
+        Par.Servidor(raiz, porta, "srv", "--dedicated").Sair();
+        Par.Ajustar(Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg"), "Shared explored map = true", "Shared explored map = false");
+        using var servidor = Par.Servidor(raiz, porta, "srv", "--dedicated");
+        servidor.Esperar("listening");
+        using var a = Par.Cliente(porta, "Ana");
+        a.Esperar("Servidor mandou");
+        var sozinho = Explorados(a.Mapa());
+        a.Mapa();
+        a.Enviar("goto 2000 2000", "wait 7");
+        using var b = Par.Cliente(porta, "Bruno");
+        b.Esperar("Servidor mandou");
+        b.Enviar("wait 7");
+        Assert.Equal(sozinho, Explorados(b.Mapa()));
     }
 
     [Fact]
@@ -50,9 +71,8 @@ public class VariosJogadoresTestes
         var porta = Par.PortaLivre();
         var raiz = Par.NovaRaiz();
         Par.Servidor(raiz, porta, "srv", "--dedicated").Sair();
-        var cfg = Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg");
-        File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Remove cartography table = true", "Remove cartography table = false")
-            .Replace("Names on minimap = false", "Names on minimap = true"));
+        Par.Ajustar(Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg"),
+            "Remove cartography table = true", "Remove cartography table = false", "Names on minimap = false", "Names on minimap = true");
         using var servidor = Par.Servidor(raiz, porta, "srv", "--dedicated");
         servidor.Esperar("listening");
         using var a = Par.Cliente(porta, "Ana");
@@ -60,10 +80,10 @@ public class VariosJogadoresTestes
         Assert.Contains("piece_cartographytable", a.Pedir("build", "Hammer pieces"));
         a.Enviar("spawn rock4_copper 20 10", "goto 15 8", "look 20 1 10");
         a.Esperar("Map location added");
-        a.Pedir("map", "Map (Large)");
+        a.Mapa();
         // O minimapa do jogador segue o arquivo dele: sem nomes.
-        Assert.Contains("pin (name hidden)", a.Pedir("map", "pin "));
-        Assert.Contains("Remove cartography table = true", File.ReadAllText(Path.Combine(a.Raiz, "BepInEx", "config", "evlalin.cartographer.cfg")));
+        Assert.Contains(a.Mapa(), l => l.Contains("pin (name hidden)"));
+        Assert.Contains("Remove cartography table = true", File.ReadAllText(a.Cfg));
     }
 
     [Fact]
@@ -78,7 +98,7 @@ public class VariosJogadoresTestes
         b.Esperar("Servidor mandou");
         a.Enviar("spawn rock4_copper 20 10", "goto 15 8", "look 20 1 10");
         Assert.Contains("Map location added: Copper", a.Esperar("Map location added"));
-        Assert.Contains("pin Copper", b.Pedir("map", "pin "));
+        Assert.Contains(b.Mapa(), l => l.Contains("pin Copper"));
         Assert.Contains("Connected: True. Points on the map: 1.", b.Pedir("vc_info", "Connected"));
         Assert.DoesNotContain(b.Linhas(), l => l.Contains("Map location added"));
     }
@@ -90,13 +110,14 @@ public class VariosJogadoresTestes
         var raiz = Par.NovaRaiz();
         var servidor = Par.Servidor(raiz, porta, "srv", "--dedicated");
         servidor.Esperar("listening");
+        string cor;
         using (var a = Par.Cliente(porta, "Ana"))
         using (var b = Par.Cliente(porta, "Bruno"))
         {
             a.Esperar("Servidor mandou");
             b.Esperar("Servidor mandou");
             servidor.Esperar("Bruno ganhou a cor");
-            var cor = servidor.Linhas().First(l => l.Contains("Bruno ganhou")).Split(' ').Last();
+            cor = servidor.Linhas().First(l => l.Contains("Bruno ganhou")).Split(' ').Last();
             Assert.Contains("player Bruno", a.Repetir("map", "icon vc_player_" + cor));
             Assert.Contains("Your color: " + servidor.Linhas().First(l => l.Contains("Ana ganhou")).Split(' ').Last(), a.Pedir("vc_colors", "Your color"));
         }
@@ -109,7 +130,7 @@ public class VariosJogadoresTestes
             b.Esperar("Servidor mandou");
             // A terceira conta fica com a cor menos usada; Bruno mantém a sua.
             servidor.Esperar("Carla ganhou a cor yellow");
-            Assert.Contains("Your color: blue", b.Repetir("vc_colors", "Your color: blue"));
+            b.Repetir("vc_colors", "Your color: " + cor);
         }
         servidor.Sair();
     }
