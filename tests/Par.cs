@@ -62,6 +62,28 @@ public sealed class Par : System.IDisposable
         return par;
     }
 
+    /// <summary>Um servidor dedicado já ouvindo; com ajustes, o arquivo vem de uma primeira partida, trocado antes desta.</summary>
+    public static Par Dedicado(int porta, string raiz = null, params string[] ajustes)
+    {
+        raiz ??= NovaRaiz();
+        if (ajustes.Length > 0)
+        {
+            Servidor(raiz, porta, "srv", "--dedicated").Sair();
+            Ajustar(Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg"), ajustes);
+        }
+        var par = Servidor(raiz, porta, "srv", "--dedicated");
+        par.Esperar("listening");
+        return par;
+    }
+
+    /// <summary>Um cliente que entrou e já recebeu os pontos do servidor.</summary>
+    public static Par Entrar(int porta, string nome, params string[] mais)
+    {
+        var par = Cliente(porta, nome, mais);
+        par.Esperar("Servidor mandou");
+        return par;
+    }
+
     public static Par Servidor(string raiz, int porta, string nome = "Ana", params string[] mais) =>
         new(raiz, new[] { "--world", "Mundo", "--port", porta.ToString(), "--name", nome }.Concat(mais).ToArray());
 

@@ -48,6 +48,9 @@ public class UmJogadorTestes
         jogo.Enviar("spawn Spawner_GreydwarfNest 125 100", "spawn BonePileSpawner 100 160", "goto 100 100", "wait 2.5", "look 125 1 100", "wait 1");
         Assert.Contains("Points on the map: 0.", jogo.Pedir("vc_info", "Connected"));
         Assert.Matches(@"anao: size \d+\.\d% / needs 5\.0% \(contrast \d+, parts seen 9/9\)", jogo.Esperar("Last visibility check"));
+        // Olhar para outro lado zera o tempo: conta só o tempo sem interrupção.
+        jogo.Enviar("look 125 1 -100", "wait 0.5", "look 125 1 100", "wait 1");
+        Assert.Contains("Points on the map: 0.", jogo.Pedir("vc_info", "Connected"));
         jogo.Enviar("wait 0.5");
         Assert.Contains("(seen: anao", jogo.Esperar("Descoberta anao"));
         jogo.Enviar("goto 100 152");

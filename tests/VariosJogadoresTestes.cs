@@ -14,15 +14,12 @@ public class VariosJogadoresTestes
     public void MapaExploradoChegaATodosTambemAQuemEntraDepois()
     {
         var porta = Par.PortaLivre();
-        using var servidor = Par.Servidor(Par.NovaRaiz(), porta, "srv", "--dedicated");
-        servidor.Esperar("listening");
-        using var a = Par.Cliente(porta, "Ana");
-        a.Esperar("Servidor mandou");
+        using var servidor = Par.Dedicado(porta);
+        using var a = Par.Entrar(porta, "Ana");
         var sozinho = Explorados(a.Mapa());
         a.Mapa();
         a.Enviar("goto 2000 2000", "wait 12");
-        using var b = Par.Cliente(porta, "Bruno");
-        b.Esperar("Servidor mandou");
+        using var b = Par.Entrar(porta, "Bruno");
         b.Enviar("goto -2000 -2000", "wait 12");
         // B recebeu o que A explorou antes de ele entrar: mais que o seu próprio círculo.
         Assert.True(Explorados(b.Mapa()) >= 2 * sozinho);
@@ -36,18 +33,12 @@ public class VariosJogadoresTestes
     public void ComOMapaCompartilhadoDesligadoNoServidorNadaEhCompartilhado()
     {
         var porta = Par.PortaLivre();
-        var raiz = Par.NovaRaiz();
-        Par.Servidor(raiz, porta, "srv", "--dedicated").Sair();
-        Par.Ajustar(Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg"), "Shared explored map = true", "Shared explored map = false");
-        using var servidor = Par.Servidor(raiz, porta, "srv", "--dedicated");
-        servidor.Esperar("listening");
-        using var a = Par.Cliente(porta, "Ana");
-        a.Esperar("Servidor mandou");
+        using var servidor = Par.Dedicado(porta, null, "Shared explored map = true", "Shared explored map = false");
+        using var a = Par.Entrar(porta, "Ana");
         var sozinho = Explorados(a.Mapa());
         a.Mapa();
         a.Enviar("goto 2000 2000", "wait 7");
-        using var b = Par.Cliente(porta, "Bruno");
-        b.Esperar("Servidor mandou");
+        using var b = Par.Entrar(porta, "Bruno");
         b.Enviar("wait 7");
         Assert.Equal(sozinho, Explorados(b.Mapa()));
     }
@@ -56,27 +47,20 @@ public class VariosJogadoresTestes
     public void ClienteComOutraVersaoMenorEhRecusadoEComOutraCorrecaoEntra()
     {
         var porta = Par.PortaLivre();
-        using var servidor = Par.Servidor(Par.NovaRaiz(), porta, "srv", "--dedicated");
-        servidor.Esperar("listening");
+        using var servidor = Par.Dedicado(porta);
         var recusado = Par.Cliente(porta, "Ana", "--mod-version", "1.1.0").Sair();
         Assert.Contains(recusado, l => l.Contains("Connection refused") && l.Contains("server has 1.0.0, client has 1.1.0"));
         servidor.Esperar("Refused Ana");
-        using var aceito = Par.Cliente(porta, "Bruno", "--mod-version", "1.0.7");
-        aceito.Esperar("Servidor mandou");
+        using var aceito = Par.Entrar(porta, "Bruno", "--mod-version", "1.0.7");
     }
 
     [Fact]
     public void AjustesSoDeAdminVemDoServidorEOsDeTelaFicamDoJogador()
     {
         var porta = Par.PortaLivre();
-        var raiz = Par.NovaRaiz();
-        Par.Servidor(raiz, porta, "srv", "--dedicated").Sair();
-        Par.Ajustar(Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg"),
+        using var servidor = Par.Dedicado(porta, null,
             "Remove cartography table = true", "Remove cartography table = false", "Names on minimap = false", "Names on minimap = true");
-        using var servidor = Par.Servidor(raiz, porta, "srv", "--dedicated");
-        servidor.Esperar("listening");
-        using var a = Par.Cliente(porta, "Ana");
-        a.Esperar("Servidor mandou");
+        using var a = Par.Entrar(porta, "Ana");
         Assert.Contains("piece_cartographytable", a.Pedir("build", "Hammer pieces"));
         a.Enviar("spawn rock4_copper 20 10", "goto 15 8", "look 20 1 10");
         a.Esperar("Map location added");
@@ -90,12 +74,9 @@ public class VariosJogadoresTestes
     public void PontoAchadoChegaATodosESoQuemAchouRecebeOAviso()
     {
         var porta = Par.PortaLivre();
-        using var servidor = Par.Servidor(Par.NovaRaiz(), porta, "srv", "--dedicated");
-        servidor.Esperar("listening");
-        using var a = Par.Cliente(porta, "Ana");
-        using var b = Par.Cliente(porta, "Bruno");
-        a.Esperar("Servidor mandou");
-        b.Esperar("Servidor mandou");
+        using var servidor = Par.Dedicado(porta);
+        using var a = Par.Entrar(porta, "Ana");
+        using var b = Par.Entrar(porta, "Bruno");
         a.Enviar("spawn rock4_copper 20 10", "goto 15 8", "look 20 1 10");
         Assert.Contains("Map location added: Copper", a.Esperar("Map location added"));
         Assert.Contains(b.Mapa(), l => l.Contains("pin Copper"));
@@ -108,26 +89,21 @@ public class VariosJogadoresTestes
     {
         var porta = Par.PortaLivre();
         var raiz = Par.NovaRaiz();
-        var servidor = Par.Servidor(raiz, porta, "srv", "--dedicated");
-        servidor.Esperar("listening");
+        var servidor = Par.Dedicado(porta, raiz);
         string cor;
-        using (var a = Par.Cliente(porta, "Ana"))
-        using (var b = Par.Cliente(porta, "Bruno"))
+        using (var a = Par.Entrar(porta, "Ana"))
+        using (var b = Par.Entrar(porta, "Bruno"))
         {
-            a.Esperar("Servidor mandou");
-            b.Esperar("Servidor mandou");
             servidor.Esperar("Bruno ganhou a cor");
             cor = servidor.Linhas().First(l => l.Contains("Bruno ganhou")).Split(' ').Last();
             Assert.Contains("player Bruno", a.Repetir("map", "icon vc_player_" + cor));
             Assert.Contains("Your color: " + servidor.Linhas().First(l => l.Contains("Ana ganhou")).Split(' ').Last(), a.Pedir("vc_colors", "Your color"));
         }
         servidor.Sair();
-        servidor = Par.Servidor(raiz, porta, "srv", "--dedicated");
-        servidor.Esperar("listening");
+        servidor = Par.Dedicado(porta, raiz);
         using (var c = Par.Cliente(porta, "Carla"))
-        using (var b = Par.Cliente(porta, "Bruno"))
+        using (var b = Par.Entrar(porta, "Bruno"))
         {
-            b.Esperar("Servidor mandou");
             // A terceira conta fica com a cor menos usada; Bruno mantém a sua.
             servidor.Esperar("Carla ganhou a cor yellow");
             b.Repetir("vc_colors", "Your color: " + cor);
