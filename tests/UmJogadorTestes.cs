@@ -58,6 +58,16 @@ public class UmJogadorTestes
     }
 
     [Fact]
+    public void SpawnerAtrasDeUmaParedeNaoEhVisto()
+    {
+        using var jogo = Par.Jogo();
+        jogo.Enviar("spawn Spawner_GreydwarfNest 100 100", "spawn wood_wall 100 90", "goto 100 75", "wait 2.5", "look 100 1 100", "wait 3");
+        Assert.Contains("Points on the map: 0.", jogo.Pedir("vc_info", "Connected"));
+        jogo.Enviar("destroy 100 90");
+        Assert.Contains("(seen: anao", jogo.Esperar("Descoberta anao"));
+    }
+
+    [Fact]
     public void LocalEhAchadoPelaVistaOuAoEntrar()
     {
         using var jogo = Par.Jogo();

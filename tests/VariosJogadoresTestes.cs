@@ -96,8 +96,14 @@ public class VariosJogadoresTestes
         {
             servidor.Esperar("Bruno ganhou a cor");
             cor = servidor.Linhas().First(l => l.Contains("Bruno ganhou")).Split(' ').Last();
-            Assert.Contains("player Bruno", a.Repetir("map", "icon vc_player_" + cor));
-            Assert.Contains("Your color: " + servidor.Linhas().First(l => l.Contains("Ana ganhou")).Split(' ').Last(), a.Pedir("vc_colors", "Your color"));
+            var deAna = servidor.Linhas().First(l => l.Contains("Ana ganhou")).Split(' ').Last();
+            var rgba = new System.Collections.Generic.Dictionary<string, string> { ["red"] = "RGBA(229, 57, 53, 255)", ["blue"] = "RGBA(30, 110, 235, 255)" };
+            // O ícone e o nome de Bruno na cor dele, e a seta de Ana na dela.
+            var bruno = a.Repetir("map", "icon vc_player_" + cor);
+            Assert.Contains("player Bruno", bruno);
+            Assert.Contains("name color " + rgba[cor], bruno);
+            Assert.Contains("own arrow color " + rgba[deAna], a.Mapa().Last());
+            Assert.Contains("Your color: " + deAna, a.Pedir("vc_colors", "Your color"));
         }
         servidor.Sair();
         servidor = Par.Dedicado(porta, raiz);
