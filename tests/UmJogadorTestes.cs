@@ -61,9 +61,9 @@ public class UmJogadorTestes
     public void SpawnerAtrasDeUmaParedeNaoEhVisto()
     {
         using var jogo = Par.Jogo();
-        jogo.Enviar("spawn Spawner_GreydwarfNest 100 100", "spawn wood_wall 100 90", "goto 100 75", "wait 2.5", "look 100 1 100", "wait 3");
+        jogo.Enviar("spawn Spawner_GreydwarfNest 100 100", "spawn wood_wall 100 94", "goto 100 88", "wait 2.5", "look 100 1 100", "wait 3");
         Assert.Contains("Points on the map: 0.", jogo.Pedir("vc_info", "Connected"));
-        jogo.Enviar("destroy 100 90");
+        jogo.Enviar("destroy 100 94");
         Assert.Contains("(seen: anao", jogo.Esperar("Descoberta anao"));
     }
 
