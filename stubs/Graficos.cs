@@ -37,7 +37,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] cores) => cores.CopyTo(pixels, 0);
-        public Color32 GetPixel32(int x, int y) => pixels[y * width + x];
 
         public void SetPixels32(int x, int y, int w, int h, Color32[] cores)
         {
@@ -332,16 +331,7 @@ namespace UnityEngine.UI
     {
         public bool isOn;
         public bool interactable = true;
-        public event System.Action<bool> onValueChanged;
         public void SetIsOnWithoutNotify(bool valor) => isOn = valor;
-
-        /// <summary>O clique do jogador: só quando destravado.</summary>
-        public void Clicar()
-        {
-            if (!interactable) return;
-            isOn = !isOn;
-            onValueChanged?.Invoke(isOn);
-        }
     }
 }
 

@@ -54,7 +54,6 @@ public class Minimap : MonoBehaviour
         m_exploredOthers = new BitArray(m_textureSize * m_textureSize);
         m_fogTexture = new Texture2D(m_textureSize, m_textureSize);
         m_publicPosition = new GameObject("PublicPosition").AddComponent<Toggle>();
-        m_publicPosition.onValueChanged += v => ZNet.instance.SetPublicReferencePosition(v);
         m_smallMarker = Seta("SmallMarker");
         m_largeMarker = Seta("LargeMarker");
     }

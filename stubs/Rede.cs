@@ -75,7 +75,6 @@ public class ZPackage
     }
 
     public byte[] GetArray() => dados.ToArray();
-    public int Size() => (int)dados.Length;
 }
 
 /// <summary>RPCs por nome entre os pares: 0 vai a todos, o próprio incluído; sem alvo vai ao servidor.</summary>
@@ -199,7 +198,6 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => servidor;
     public bool IsDedicated() => dedicado;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
-    public List<ZNetPeer> GetPeers() => m_peers.ToList();
     public bool IsReferencePositionPublic() => m_publicReferencePosition;
     public void SetPublicReferencePosition(bool publico) => m_publicReferencePosition = publico;
 

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     }
 
     public struct Vector3
@@ -35,8 +34,6 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public static Vector3 Min(Vector3 a, Vector3 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
-        public static Vector3 Max(Vector3 a, Vector3 b) => new(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
         public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
     }
 
@@ -131,8 +128,6 @@ namespace UnityEngine
             }
             o.destruido = true;
         }
-
-        public static void DontDestroyOnLoad(Object o) { }
     }
 
     public class GameObject : Object
@@ -218,12 +213,6 @@ namespace UnityEngine
             parent = pai;
             pai?.filhos.Add(this);
         }
-
-        public void LookAt(Vector3 alvo)
-        {
-            var d = (alvo - position).normalized;
-            if (d != Vector3.zero) forward = d;
-        }
     }
 
     public class Behaviour : Component
@@ -241,11 +230,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object o) => System.Console.WriteLine(o);
     }
 
     /// <summary>O laço de quadros do stand-in: Start, Update, o fim do quadro e a saída.</summary>
