@@ -45,14 +45,14 @@ public class UmJogadorTestes
     public void SpawnerEhAchadoDepoisDoTempoDeOlharENaHoraAoChegarPerto()
     {
         using var jogo = Par.Jogo();
-        jogo.Enviar("spawn Spawner_GreydwarfNest 125 100", "spawn BonePileSpawner 100 160", "goto 100 100", "wait 2.5", "look 125 1 100", "wait 1");
-        Assert.Contains("Points on the map: 0.", jogo.Pedir("vc_info", "Connected"));
-        Assert.Matches(@"anao: size \d+\.\d% / needs 5\.0% \(contrast \d+, parts seen 9/9\)", jogo.Esperar("Last visibility check"));
-        // Olhar para outro lado zera o tempo: conta só o tempo sem interrupção.
-        jogo.Enviar("look 125 1 -100", "wait 0.5", "look 125 1 100", "wait 1");
-        Assert.Contains("Points on the map: 0.", jogo.Pedir("vc_info", "Connected"));
-        jogo.Enviar("wait 0.5");
+        // Tudo de uma vez: o tempo que conta é o do jogo, não o que o teste leva entre um pedido e outro.
+        // Olhar para outro lado no meio zera o tempo: conta só o tempo sem interrupção.
+        jogo.Enviar("spawn Spawner_GreydwarfNest 125 100", "spawn BonePileSpawner 100 160", "goto 100 100", "wait 2.5", "look 125 1 100",
+            "wait 1", "vc_info", "look 125 1 -100", "wait 0.5", "look 125 1 100", "wait 1", "vc_info", "wait 0.5", "vc_info");
         Assert.Contains("(seen: anao", jogo.Esperar("Descoberta anao"));
+        var infos = jogo.Linhas().Where(l => l.StartsWith("Connected") || l.StartsWith("Last visibility")).ToList();
+        Assert.Equal(new[] { 0, 0 }, infos.Where(l => l.StartsWith("Connected")).Take(2).Select(l => l.Contains("Points on the map: 0.") ? 0 : 1));
+        Assert.Matches(@"anao: size \d+\.\d% / needs 5\.0% \(contrast \d+, parts seen 9/9\)", infos[1]);
         jogo.Enviar("goto 100 152");
         Assert.Contains("(entered the area)", jogo.Esperar("Descoberta esqueleto"));
     }
