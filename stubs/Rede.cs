@@ -432,12 +432,11 @@ public class ZNet : MonoBehaviour
                 break;
             case Msg.ZdoMudou:
                 ZDOMan.instance.Aplicar(ZDO.Ler(p));
-                p = new ZPackage(p.GetArray());
                 Espalhar(p, origem);
                 break;
             case Msg.ZdoSumiu:
                 var id = new ZDOID(p.ReadLong(), p.ReadLong());
-                if (ZDOMan.instance.Remover(id)) Espalhar(new ZPackage(p.GetArray()), origem);
+                if (ZDOMan.instance.Remover(id)) Espalhar(p, origem);
                 break;
             case Msg.Estado:
                 par.info = LerJogador(p);

@@ -43,8 +43,8 @@ public sealed class Par : System.IDisposable
         processo.BeginOutputReadLine();
     }
 
-    public string Cfg => Path.Combine(Raiz, "BepInEx", "config", "evlalin.cartographer.cfg");
-    public string PastaDoMod => Path.Combine(Raiz, "BepInEx", "config", "ValheimCartographer");
+    public static string Cfg(string raiz) => Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg");
+    public static string PastaDoMod(string raiz) => Path.Combine(raiz, "BepInEx", "config", "ValheimCartographer");
 
     /// <summary>Troca textos no arquivo de ajustes.</summary>
     public static void Ajustar(string cfg, params string[] dePara)
@@ -69,7 +69,7 @@ public sealed class Par : System.IDisposable
         if (ajustes.Length > 0)
         {
             Servidor(raiz, porta, "srv", "--dedicated").Sair();
-            Ajustar(Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg"), ajustes);
+            Ajustar(Cfg(raiz), ajustes);
         }
         var par = Servidor(raiz, porta, "srv", "--dedicated");
         par.Esperar("listening");

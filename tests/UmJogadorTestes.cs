@@ -19,7 +19,7 @@ public class UmJogadorTestes
     {
         using var jogo = Par.Jogo();
         jogo.Esperar("Valheim Cartographer: Shared Map & Auto Discover 1.0.0 carregado");
-        var cfg = File.ReadAllLines(jogo.Cfg);
+        var cfg = File.ReadAllLines(Par.Cfg(jogo.Raiz));
         Assert.Equal(13, cfg.Count(l => Regex.IsMatch(l, @"^\w.* = ")));
         Assert.Equal(new[] { "[1 - Shared map]", "[2 - Visibility]", "[3 - Display]", "[4 - Troubleshooting]" }, cfg.Where(l => l.StartsWith("[")));
         Assert.Contains("# Acceptable value range: From 0.25 to 10", cfg);
@@ -119,7 +119,7 @@ public class UmJogadorTestes
             Assert.All(pequeno, l => Assert.Contains("pin (name hidden)", l));
             Assert.All(pequeno, l => Assert.EndsWith("size 18", l));
         }
-        Par.Ajustar(Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg"), "Names on minimap = false", "Names on minimap = true");
+        Par.Ajustar(Par.Cfg(raiz), "Names on minimap = false", "Names on minimap = true");
         using var denovo = Par.Jogo(raiz);
         denovo.Mapa();
         Assert.Contains(denovo.Mapa(), l => l.Contains("pin Copper at (20.0, 0.0, 10.0), icon vc_cobre 18x18, size 18"));
@@ -134,7 +134,7 @@ public class UmJogadorTestes
             Assert.DoesNotContain("piece_cartographytable", jogo.Pedir("build", "Hammer pieces"));
             Assert.EndsWith("public position on (locked)", jogo.Mapa().Last());
         }
-        Par.Ajustar(Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg"),
+        Par.Ajustar(Par.Cfg(raiz),
             "Remove cartography table = true", "Remove cartography table = false", "Players always visible on map = true", "Players always visible on map = false");
         using var denovo = Par.Jogo(raiz);
         Assert.Contains("piece_cartographytable", denovo.Pedir("build", "Hammer pieces"));
@@ -160,7 +160,7 @@ public class UmJogadorTestes
             Assert.Equal(explorado, denovo.Mapa().First(l => l.StartsWith("Map (")));
             Assert.Contains("Points on the map: 2.", denovo.Pedir("vc_info", "Connected"));
         }
-        var vcmap = Path.Combine(raiz, "BepInEx", "config", "ValheimCartographer", "Mundo.vcmap");
+        var vcmap = Path.Combine(Par.PastaDoMod(raiz), "Mundo.vcmap");
         File.WriteAllText(vcmap, "estragado");
         using (var doBak = Par.Jogo(raiz))
             Assert.Contains("Points on the map: 1.", doBak.Pedir("vc_info", "Connected"));
@@ -180,13 +180,13 @@ public class UmJogadorTestes
         {
             jogo.Enviar("spawn Spawner_GreydwarfNest 125 100", "goto 100 100", "wait 2.5", "look 125 -6 100", "wait 1");
             Assert.Contains("Saved to", jogo.Pedir("vc_capture", "capture"));
-            Assert.Equal(480, LarguraDoPng(Path.Combine(raiz, "BepInEx", "config", "ValheimCartographer", "capture.png")));
+            Assert.Equal(480, LarguraDoPng(Path.Combine(Par.PastaDoMod(raiz), "capture.png")));
             contraste = Regex.Match(jogo.Pedir("vc_info", "Last visibility check"), @"contrast \d+").Value;
             Assert.Contains("Your color: red", jogo.Repetir("vc_colors", "Your color: red"));
-            Assert.Equal(640, LarguraDoPng(Path.Combine(raiz, "BepInEx", "config", "ValheimCartographer", "player-icons.png")));
+            Assert.Equal(640, LarguraDoPng(Path.Combine(Par.PastaDoMod(raiz), "player-icons.png")));
         }
         // Com as linhas invertidas, a leitura do contraste pega outras cores.
-        Par.Ajustar(Path.Combine(raiz, "BepInEx", "config", "evlalin.cartographer.cfg"), "Flip screen capture = false", "Flip screen capture = true");
+        Par.Ajustar(Par.Cfg(raiz), "Flip screen capture = false", "Flip screen capture = true");
         using var invertido = Par.Jogo(raiz);
         invertido.Enviar("spawn Spawner_GreydwarfNest 125 100", "goto 100 100", "wait 2.5", "look 125 -6 100", "wait 1");
         Assert.NotEqual(contraste, Regex.Match(invertido.Pedir("vc_info", "Last visibility check"), @"contrast \d+").Value);

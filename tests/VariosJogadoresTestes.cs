@@ -67,7 +67,7 @@ public class VariosJogadoresTestes
         a.Mapa();
         // O minimapa do jogador segue o arquivo dele: sem nomes.
         Assert.Contains(a.Mapa(), l => l.Contains("pin (name hidden)"));
-        Assert.Contains("Remove cartography table = true", File.ReadAllText(a.Cfg));
+        Assert.Contains("Remove cartography table = true", File.ReadAllText(Par.Cfg(a.Raiz)));
     }
 
     [Fact]
