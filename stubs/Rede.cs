@@ -292,13 +292,16 @@ public class ZNet : MonoBehaviour
             if (origem == null) doServidor.Enviar(p);
             return;
         }
-        foreach (var par in m_peers.Where(par => par.conexao != origem && (alvo == 0 || alvo == par.m_uid))) par.conexao.Enviar(p);
+        foreach (var par in Entraram().Where(par => par.conexao != origem && (alvo == 0 || alvo == par.m_uid))) par.conexao.Enviar(p);
     }
+
+    /// <summary>Os pares que o servidor já aceitou.</summary>
+    IEnumerable<ZNetPeer> Entraram() => m_peers.Where(par => par.m_playerName != null);
 
     /// <summary>Uma mudança de objeto feita aqui: o servidor manda a todos, o cliente ao servidor.</summary>
     internal void Espalhar(ZPackage p, Conexao origem)
     {
-        if (servidor) foreach (var par in m_peers.Where(par => par.conexao != origem)) par.conexao.Enviar(p);
+        if (servidor) foreach (var par in Entraram().Where(par => par.conexao != origem)) par.conexao.Enviar(p);
         else if (origem == null) doServidor.Enviar(p);
     }
 
@@ -398,7 +401,7 @@ public class ZNet : MonoBehaviour
 
     void Tratar(ZPackage p, ZNetPeer par)
     {
-        var origem = par?.conexao;
+        var origem = par?.conexao ?? doServidor;
         switch ((Msg)p.ReadInt())
         {
             case Msg.Ola:

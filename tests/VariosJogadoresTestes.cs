@@ -82,6 +82,7 @@ public class VariosJogadoresTestes
         Assert.Contains(b.Mapa(), l => l.Contains("pin Copper"));
         Assert.Contains("Connected: True. Points on the map: 1.", b.Pedir("vc_info", "Connected"));
         Assert.DoesNotContain(b.Linhas(), l => l.Contains("Map location added"));
+        Assert.Single(a.Linhas(), l => l.Contains("Map location added"));
     }
 
     [Fact]
