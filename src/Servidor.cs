@@ -128,6 +128,8 @@ namespace Cartografo
                 return;
             }
 
+            // The previous world's unsaved points and map are written before they are cleared.
+            Salvar();
             mundo = agora.m_name;
             idDoMundo = agora.m_uid;
             // Cleared before reading, so nothing from the previous world survives.
