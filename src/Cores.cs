@@ -176,7 +176,7 @@ static class Cores
         if (novos)
         {
             // Target 0 reaches every peer, and the whole table is sent, not just the new entries.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "VC_Colors", Tabela());
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rede.RpcCores, Tabela());
         }
     }
 
@@ -219,7 +219,7 @@ static class Cores
         {
             Carregar();
         }
-        ZRoutedRpc.instance.InvokeRoutedRPC(destino, "VC_Colors", Tabela());
+        ZRoutedRpc.instance.InvokeRoutedRPC(destino, Rede.RpcCores, Tabela());
     }
 
     internal static void RPC_Cores(long remetente, ZPackage pacote)

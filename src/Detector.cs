@@ -322,7 +322,7 @@ static class Detector
             }
             int chave = cama.GetInstanceID();
             if (Enviados.Contains(chave) || Marcadores.Conhecido(Catalogo.Base, onde)
-                || Conforto(cama) < 4)
+                || Conforto(cama) < Camas.ConfortoDaBase)
             {
                 continue;
             }
@@ -376,7 +376,7 @@ static class Detector
             {
                 // Enough to keep the base: one bed within the base radius with comfort 4 or more.
                 if (cama != null && Utils.DistanceXZ(cama.transform.position, ponto.Pos) <= Catalogo.Base.Raio
-                    && Conforto(cama) >= 4)
+                    && Conforto(cama) >= Camas.ConfortoDaBase)
                 {
                     de_pe = true;
                     break;

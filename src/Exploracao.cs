@@ -16,7 +16,7 @@ static class Exploracao
     /// <summary>
     /// 2048 × 2048 = 4,194,304 bits. The bit index is y * 2048 + x.
     /// </summary>
-    internal const int Lado = 512 * 4;
+    internal const int Lado = 2048;
     internal const int Fatias = 16;
     /// <summary>
     /// 4,194,304 / 8 / 16 = 32,768 bytes per slice, that is 262,144 bits or 128 map rows.

@@ -103,7 +103,7 @@ namespace Cartografo
                 return;
             }
             // Só as fatias com algo explorado viajam.
-            for (var i = 0; i < 16; i++)
+            for (var i = 0; i < Exploracao.Fatias; i++)
             {
                 if (Exploracao.FatiaVazia(partes, i))
                 {
@@ -136,7 +136,7 @@ namespace Cartografo
         internal static void Explorei(List<int> indices)
         {
             // Manda em rajadas para não estourar o lote de uma mensagem
-            for (var i = 0; i < indices.Count; i += 10000)
+            for (var i = 0; i < indices.Count; i += Exploracao.IndicesPorMensagem)
             {
                 ZRoutedRpc.instance.InvokeRoutedRPC(RpcExplorei, Indices(indices, i));
             }
@@ -146,7 +146,7 @@ namespace Cartografo
         internal static ZPackage Indices(List<int> indices, int inicio)
         {
             // The last batch is shorter: counted from inicio, never past the end of the list.
-            var n = Mathf.Min(10000, indices.Count - inicio);
+            var n = Mathf.Min(Exploracao.IndicesPorMensagem, indices.Count - inicio);
             var solto = new ZPackage();
             solto.Write(n);
             for (var k = inicio; k < inicio + n; k++)
@@ -164,7 +164,7 @@ namespace Cartografo
             var solto = pacote.ReadCompressedPackage();
             var total = solto.ReadInt();
             // Cada pacote leva no máximo 10000 posições (ver Indices).
-            if (total < 0 || total > 10000)
+            if (total < 0 || total > Exploracao.IndicesPorMensagem)
             {
                 // A count outside that range yields an empty list rather than reading past what
                 // was written.

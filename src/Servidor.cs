@@ -303,7 +303,7 @@ namespace Cartografo
             if (Time.time >= proximoMapa && (NovosExplorados.Count > 0 || FatiasNovas.Count > 0))
             {
                 proximoMapa = Time.time + IntervaloDoMapa;
-                for (var i = 0; i < NovosExplorados.Count; i += 10000)
+                for (var i = 0; i < NovosExplorados.Count; i += Exploracao.IndicesPorMensagem)
                 {
                     // 0L goes to every peer.
                     ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rede.RpcExplorado, Rede.Indices(NovosExplorados, i));
@@ -383,7 +383,7 @@ namespace Cartografo
             }
             var fatias = new List<int>();
             // Initial slices carry true and the count, so the client knows how many to expect.
-            for (var i = 0; i < 16; i++)
+            for (var i = 0; i < Exploracao.Fatias; i++)
             {
                 if (!Exploracao.FatiaVazia(explorado, i))
                 {
@@ -408,13 +408,13 @@ namespace Cartografo
             pacote.ReadInt();
             var bits = pacote.ReadCompressedPackage().ReadByteArray();
             // Rejects out-of-range slices and wrongly sized data before touching the shared array.
-            if (fatia < 0 || fatia >= 16 || bits.Length != 32768)
+            if (fatia < 0 || fatia >= Exploracao.Fatias || bits.Length != Exploracao.BytesPorFatia)
             {
                 return;
             }
 
             // Só o que o servidor ainda não tinha marca a fatia para sair de novo.
-            var inicio = fatia * 32768;
+            var inicio = fatia * Exploracao.BytesPorFatia;
             for (var i = 0; i < bits.Length; i++)
             {
                 // Only bits the client has and the server lacks. Resending known ground changes
