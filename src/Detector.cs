@@ -294,12 +294,12 @@ static class Detector
     {
         int chave = cama.GetInstanceID();
         // Comfort is cached per bed for 2 s instead of being recomputed on every pass.
-        if (!Confortos.TryGetValue(chave, out var saved) || Time.time - saved.cuidado > 2f)
+        if (!Confortos.TryGetValue(chave, out var salvo) || Time.time - salvo.cuidado > 2f)
         {
-            saved = (Time.time, Camas.Conforto(cama.transform.position));
-            Confortos[chave] = saved;
+            salvo = (Time.time, Camas.Conforto(cama.transform.position));
+            Confortos[chave] = salvo;
         }
-        return saved.conforto;
+        return salvo.conforto;
     }
 
     /// <summary>
@@ -371,18 +371,18 @@ static class Detector
             {
                 continue;
             }
-            bool de_pe = false;
+            bool dePe = false;
             foreach (ZNetView cama in CamasCarregadas)
             {
                 // Enough to keep the base: one bed within the base radius with comfort 4 or more.
                 if (cama != null && Utils.DistanceXZ(cama.transform.position, ponto.Pos) <= Catalogo.Base.Raio
                     && Conforto(cama) >= Camas.ConfortoDaBase)
                 {
-                    de_pe = true;
+                    dePe = true;
                     break;
                 }
             }
-            if (!de_pe)
+            if (!dePe)
             {
                 // Ensures Acabou is sent only once per marker until Reiniciar.
                 BasesPerdidas.Add(ponto.Id);

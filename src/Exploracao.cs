@@ -185,11 +185,11 @@ static class Exploracao
             return;
         }
         // ORing into a copy keeps everything already explored.
-        BitArray novo_bits = new(mapa.m_explored);
-        novo_bits.Or(new BitArray(bytes));
+        BitArray novosBits = new(mapa.m_explored);
+        novosBits.Or(new BitArray(bytes));
         // Makes the Explore postfix ignore these bits, so received bits are not sent back.
         aplicandoDoServidor = true;
-        mapa.ResetAndExplore(novo_bits, new BitArray(mapa.m_exploredOthers));
+        mapa.ResetAndExplore(novosBits, new BitArray(mapa.m_exploredOthers));
         mapa.m_fogTexture.Apply();
         aplicandoDoServidor = false;
     }

@@ -91,8 +91,7 @@ namespace Cartografo
             }
 
             Color32[] pixels = LerPixels(sprite, out int largura, out int altura);
-            Color32[] pixelado = Pixelizar(pixels, largura, altura);
-            return Contornar(pixelado);
+            return Contornar(Pixelizar(pixels, largura, altura));
         }
 
         /// <summary>
@@ -114,15 +113,15 @@ namespace Cartografo
             RenderTexture.active = render;
             largura = Mathf.RoundToInt(r.width);
             altura = Mathf.RoundToInt(r.height);
-            var atlas = new Texture2D(largura, altura, TextureFormat.RGBA32, false);
+            var recorte = new Texture2D(largura, altura, TextureFormat.RGBA32, false);
             // ReadPixels copies from the active RenderTexture. The r.x, r.y offset keeps only this
             // sprite's rectangle.
-            atlas.ReadPixels(new Rect(r.x, r.y, largura, altura), 0, 0);
-            atlas.Apply();
+            recorte.ReadPixels(new Rect(r.x, r.y, largura, altura), 0, 0);
+            recorte.Apply();
             RenderTexture.active = anterior;
             RenderTexture.ReleaseTemporary(render);
-            Color32[] cores = atlas.GetPixels32();
-            Object.Destroy(atlas);
+            Color32[] cores = recorte.GetPixels32();
+            Object.Destroy(recorte);
             return cores;
         }
 
@@ -130,7 +129,7 @@ namespace Cartografo
         private static Color32[] Pixelizar(Color32[] px, int w, int h)
         {
             // a caixa dos pixels que aparecem e a maior dimensão dela: a imagem encolhe junto, sem deformar
-            int caixaX = w, caixaY = h, porX = -1, porY = -1;
+            int caixaX = w, caixaY = h, fimX = -1, fimY = -1;
             for (int j = 0; j < h; j++)
             {
                 for (int i = 0; i < w; i++)
@@ -141,21 +140,21 @@ namespace Cartografo
                     {
                         caixaX = Mathf.Min(caixaX, i);
                         caixaY = Mathf.Min(caixaY, j);
-                        porX = Mathf.Max(porX, i);
-                        porY = Mathf.Max(porY, j);
+                        fimX = Mathf.Max(fimX, i);
+                        fimY = Mathf.Max(fimY, j);
                     }
                 }
             }
             var icone = new Color32[Lado * Lado];
             // If nothing is visible, the icon stays fully transparent and Contornar draws no
             // outline.
-            if (porX < 0)
+            if (fimX < 0)
             {
                 return icone;
             }
 
-            int boxW = porX - caixaX + 1;
-            int boxH = porY - caixaY + 1;
+            int boxW = fimX - caixaX + 1;
+            int boxH = fimY - caixaY + 1;
             // The longer side becomes 16 and the other keeps its proportion. For example, a 40×20
             // box gives escala 0.4 and a 16×8 result.
             float escala = Lado / (float)Mathf.Max(boxW, boxH);
@@ -164,7 +163,7 @@ namespace Cartografo
 
             // cor ponderada pela opacidade, e a cobertura média de cada bloco
             var cor = new Vector3[largura * altura];
-            var padrao = new float[largura * altura];
+            var cobertura = new float[largura * altura];
             for (int py = 0; py < altura; py++)
             {
                 // Each cell averages source rows fy..ay-1. The Max ensures at least one row when
@@ -191,10 +190,10 @@ namespace Cartografo
                         }
                     }
                     // Dividing by n, not by area, averages the opacity-weighted color over every
-                    // pixel. Half-transparent cells therefore come out darker. padrao is the mean
+                    // pixel. Half-transparent cells therefore come out darker. cobertura is the mean
                     // alpha, from 0 to 1.
                     cor[py * largura + px2] = acc / n;
-                    padrao[py * largura + px2] = area / n;
+                    cobertura[py * largura + px2] = area / n;
                 }
             }
 
@@ -203,10 +202,10 @@ namespace Cartografo
             Realcar(cor, 1.15f, 1.08f);
 
             var pintar = new List<int>();
-            for (int i = 0; i < padrao.Length; i++)
+            for (int i = 0; i < cobertura.Length; i++)
             {
                 // A cell is painted only when its mean coverage is above 110/255, about 43%.
-                if (padrao[i] * 255f > 110f)
+                if (cobertura[i] * 255f > 110f)
                 {
                     pintar.Add(i);
                 }
@@ -233,10 +232,10 @@ namespace Cartografo
             float media = 0f;
             for (int i = 0; i < cor.Length; i++)
             {
-                float cos = Cinza(cor[i]);
+                float cinza = Cinza(cor[i]);
                 // Each channel is pushed away from the pixel's luma by the factor, then clamped to
                 // 0..255.
-                cor[i] = Limitar(new Vector3(cos, cos, cos) + (cor[i] - new Vector3(cos, cos, cos)) * saturacao);
+                cor[i] = Limitar(new Vector3(cinza, cinza, cinza) + (cor[i] - new Vector3(cinza, cinza, cinza)) * saturacao);
                 media += Cinza(cor[i]);
             }
             // cor.Length is at least 1, because largura and altura are never below 1.

@@ -319,7 +319,7 @@ namespace Cartografo
 
             // The queue is in time order, so the loop stops at the first entry younger than
             // EsperaParaConferir (10 s).
-            for (; AConferir.Count > 0 && Time.time - AConferir.Peek().quando >= EsperaParaConferir; )
+            while (AConferir.Count > 0 && Time.time - AConferir.Peek().quando >= EsperaParaConferir)
             {
                 var (_, pos, prefab) = AConferir.Dequeue();
                 ConferirPerto(pos, prefab);
